@@ -21,12 +21,7 @@ public class DbCommandExecutor : IDisposable {
         builder.Pooling = false;
 
         SqliteConnection connection = new SqliteConnection(builder.ToString());
-        try {
-            connection.Open();
-        } catch {
-            connection.Dispose();
-            throw;
-        }
+        connection.Open();
         return new DbCommandExecutor(connection);
     }
 
