@@ -1,6 +1,7 @@
 namespace Agilent.B1500.Library.Recovery.Tests {
 using System;
 using System.IO;
+using System.Linq;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
@@ -33,9 +34,10 @@ public class RecoveryTests : IDisposable {
         get { return "/DIRPATH:" + this.root; }
     }
 
-    // Makes lib/kind/{GUID}/profile.db with the given guids in modules, and a module folder
-    // holding a file of the first guid, a file of a guid not in modules and a file named no GUID.
-    private string MakeProfile(string kind, params string[] guids) {
+    // Makes lib/kind/{GUID}/profile.db with a kept guid and any extra rows in modules, and a module
+    // folder holding a file of the kept guid, a file of a guid not in modules and a file named no GUID.
+    private string MakeProfile(string kind, params string[] extraRows) {
+        string kept = Guid.NewGuid().ToString();
         string profile = Path.Combine(this.root, "lib", kind, Guid.NewGuid().ToString("B"));
         string moduleDir = Path.Combine(profile, Guid.NewGuid().ToString("B"));
         Directory.CreateDirectory(moduleDir);
@@ -44,14 +46,14 @@ public class RecoveryTests : IDisposable {
             SqliteCommand create = db.CreateCommand();
             create.CommandText = "CREATE TABLE modules (guid TEXT);";
             create.ExecuteNonQuery();
-            foreach (string guid in guids) {
+            foreach (string guid in new[] { kept }.Concat(extraRows)) {
                 SqliteCommand insert = db.CreateCommand();
                 insert.CommandText = "INSERT INTO modules (guid) VALUES ($guid);";
                 insert.Parameters.AddWithValue("$guid", guid);
                 insert.ExecuteNonQuery();
             }
         }
-        File.WriteAllText(Path.Combine(moduleDir, guids[0] + ".dat"), "kept");
+        File.WriteAllText(Path.Combine(moduleDir, kept + ".dat"), "kept");
         File.WriteAllText(Path.Combine(moduleDir, Guid.NewGuid() + ".dat"), "stale");
         File.WriteAllText(Path.Combine(moduleDir, "notes.txt"), "no guid");
         return profile;
@@ -75,9 +77,9 @@ public class RecoveryTests : IDisposable {
 
     [Fact]
     public void VerifyMarksJournalAndDeletionLogProfilesDirty() {
-        string journal = MakeProfile("$cb88809e", Guid.NewGuid().ToString());
-        string deletion = MakeProfile("$273d30b6", Guid.NewGuid().ToString());
-        string clean = MakeProfile("$e6eb195e", Guid.NewGuid().ToString());
+        string journal = MakeProfile("$cb88809e");
+        string deletion = MakeProfile("$273d30b6");
+        string clean = MakeProfile("$e6eb195e");
         File.WriteAllText(Path.Combine(journal, "profile.db-journal"), "");
         File.WriteAllText(Path.Combine(deletion, "deletion.log"), "");
 
@@ -91,8 +93,8 @@ public class RecoveryTests : IDisposable {
 
     [Fact]
     public void RecoverCleansOnlyDirtyProfiles() {
-        string dirty = MakeProfile("$cb88809e", Guid.NewGuid().ToString());
-        string clean = MakeProfile("$e6eb195e", Guid.NewGuid().ToString());
+        string dirty = MakeProfile("$cb88809e");
+        string clean = MakeProfile("$e6eb195e");
         File.WriteAllText(Path.Combine(dirty, "deletion.log"), "");
 
         string output;
@@ -106,8 +108,8 @@ public class RecoveryTests : IDisposable {
 
     [Fact]
     public void CleanupCleansEveryProfile() {
-        string first = MakeProfile("$273d30b6", Guid.NewGuid().ToString());
-        string second = MakeProfile("$e6eb195e", Guid.NewGuid().ToString());
+        string first = MakeProfile("$273d30b6");
+        string second = MakeProfile("$e6eb195e");
 
         string output;
         Assert.Equal(0, Run(out output, DirPath, "/CLEANUP"));
@@ -135,7 +137,7 @@ public class RecoveryTests : IDisposable {
 
     [Fact]
     public void FailingProfileGivesStatusOneLogsErrorAndStaysDirty() {
-        string profile = MakeProfile("$cb88809e", Guid.NewGuid().ToString(), "not a guid");
+        string profile = MakeProfile("$cb88809e", "not a guid");
         File.WriteAllText(Path.Combine(profile, "deletion.log"), "");
         string oldTemp = Environment.GetEnvironmentVariable("TMPDIR");
         Environment.SetEnvironmentVariable("TMPDIR", this.root);
