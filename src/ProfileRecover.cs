@@ -79,7 +79,7 @@ public class ProfileRecover {
         logger.WriteLine("* DELETE {0} FILES.", deleteCount);
 
         // Compacts the database once stale files are gone.
-        executor.ExecuteQuery("VACUUM;");
+        executor.ExecuteQuery("VACUUM;").Dispose();
 
         // remove to let us know db cleaned up
         try {
