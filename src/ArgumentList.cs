@@ -18,14 +18,12 @@ public class ArgumentList {
     }
 
     public void AddArgs(string[] args) {
-        StringCollection ArgList = this.argList;
-
         if (args != null && args.Length > 0) {
             foreach (string arg in args) {
                 // The duplicate check is case-sensitive and over the whole text, so "/VERIFY" and
                 // "/verify" are both kept; lookups stop at the first one that matches.
-                if (arg != null && arg.Length > 0 && ! ArgList.Contains(arg)) {
-                    ArgList.Add(arg);
+                if (arg != null && arg.Length > 0 && ! this.argList.Contains(arg)) {
+                    this.argList.Add(arg);
                 }
             }
         }
@@ -48,13 +46,11 @@ public class ArgumentList {
     /// when the key is absent or has no ':'.
     /// </summary>
     public string GetArgValue(string argKey, bool caseSensitive) {
-        StringCollection ArgList = this.argList;
-
         int index = this.indexOf(argKey, caseSensitive);
         string retval = string.Empty;
 
         if (index != -1) {
-            string a = ArgList[index];
+            string a = this.argList[index];
             int p = a.IndexOf(':');
             if (p != -1) {
                 retval = a.Substring(p + 1);
@@ -65,16 +61,14 @@ public class ArgumentList {
     }
 
     private int indexOf(string argKey, bool caseSensitive) {
-        StringCollection ArgList = this.argList;
-
         int retIdx = -1;
         if (argKey != null && argKey.Length > 0) {
             // Only the key is upper-cased here; the stored argument is upper-cased per entry
             // below, so both sides are compared in the same case.
             argKey = caseSensitive ? argKey : argKey.ToUpper();
 
-            for (int idx = 0; idx < ArgList.Count; idx ++) {
-                string a = ArgList[idx];
+            for (int idx = 0; idx < this.argList.Count; idx ++) {
+                string a = this.argList[idx];
                 a    = a.TrimStart("/-".ToCharArray());
                 // The key is the text before the first ':', so "-dirpath:x" matches "DIRPATH".
                 string s = a.Split(':')[0];
@@ -91,14 +85,12 @@ public class ArgumentList {
     }
 
     public override string ToString() {
-        StringCollection ArgList = this.argList;
-
         string retval = string.Empty;
 
-        if (ArgList.Count > 0) {
-            retval += ArgList[0];
-            for (int idx = 1; idx < ArgList.Count; idx ++) {
-                retval += ", " + ArgList[idx];
+        if (this.argList.Count > 0) {
+            retval += this.argList[0];
+            for (int idx = 1; idx < this.argList.Count; idx ++) {
+                retval += ", " + this.argList[idx];
             }
         } else {
             retval += "(none)";
