@@ -94,8 +94,8 @@ internal class Recovery {
                 return recover.CorruptedProfileCount; // 0 if no corrupted profile.
             }
             
-            Recovery stub = new Recovery(recover, cleanup);
-            stub.Start(Console.Out);
+            Recovery recovery = new Recovery(recover, cleanup);
+            recovery.Start(Console.Out);
             return 0;
         }   catch (Exception e) {
             Console.Error.WriteLine(e);
